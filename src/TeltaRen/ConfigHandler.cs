@@ -115,6 +115,16 @@ namespace TeltaRen
         
         [SyncedEntryField] public SyncedEntry<bool> PreventSellScrapsOnOxyde;
         
+        [SyncedEntryField] public SyncedEntry<bool> AllowSellScrapsOnDeadline;
+        
+        [SyncedEntryField] public SyncedEntry<bool> apparatusScale;
+        
+        [SyncedEntryField] public SyncedEntry<float> apparatusValueScaler;
+        
+        public ConfigEntry<string> apparatusItems;
+        
+        public ConfigEntry<string> specialScalingItems;
+        
         public ConfigHandler(ConfigFile cfg)
             : base("VelneVex.TeltaRen")
         {
@@ -158,6 +168,7 @@ namespace TeltaRen
             OxydeTabletForceUnlocksOxyde = cfg.BindSyncedEntry("Oxyde Settings", "Oxyde Tablet Force Unlocks Oxyde", true, "If true, then when an Oxyde Tablet is used, Oxyde will be guaranteed to be unlocked for this Quota, regardless of the Lock Mode, making the Tablet still useful after Oxyde is initially discovered.");
             DestroyOxydeSellScrapsInOrbit = cfg.BindSyncedEntry("Oxyde Settings", "Destroy Selling Scraps when leaving", true, "If true, then when the ship is leaving Oxyde, any Shredded Scraps / Compacted Cubes will be destroyed to prevent bringing them into orbit, which prevents cheesing the sell process by amassing these scraps early.");
             PreventSellScrapsOnOxyde = cfg.BindSyncedEntry("Oxyde Settings", "Prevent Extra Loot on Oxyde", false, "If true, this patches it so Vanilla Nutcrackers/Butlers weapons, SellBodiesFixed Bodies and MoreCounterplay Coilhead Heads do not drop on Oxyde, to prevent infinite farming exploits. Warning: May be incompatible with other spawning methods on Oxyde, such as storage mods retrieving those items or debug mods trying to spawn them in.");
+            AllowSellScrapsOnDeadline = cfg.BindSyncedEntry("Oxyde Settings", "Allow Extra Loot on Deadline", false, "If true, Prevent Extra Loot on Oxyde does nothing on Deadline day (0 days left), so those items can drop and be sold on the last day.");
             OxydeLockMode = cfg.BindSyncedEntry("Oxyde Settings", "Oxyde Lock Mode", OxydeLockModes.None, "Different ways to control when Oxyde is 'Locked' by setting the Route cost to 99999. 'None' = No changes, 'OddOnly' / 'EvenOnly' = Oxyde will only be available on Odd/Even numbered Quotas respectively, 'Threshold' = The quota must reach a certain threshold for Oxyde to become available, 'Rng' = Oxyde has a random chance to be available each Quota.");
             OxydeUnlockThreshold = cfg.BindSyncedEntry("Oxyde Settings", "Oxyde Unlock Threshold", 3000, "How high the Quota should be before Oxyde becomes available, if 'Oxyde Lock Mode' is set to 'Threshold'");
             OxydeUnlockChance = cfg.BindSyncedEntry("Oxyde Settings", "Oxyde Unlock Chance", 75, new ConfigDescription("How likely Oxyde will be available for that Quota, if 'Oxyde Lock Mode' is set to 'Rng'. 100 = 100 % chance.", new AcceptableValueRange<int>(0, 100)));
@@ -165,6 +176,11 @@ namespace TeltaRen
             OneDayOxydeCost = cfg.BindSyncedEntry("Oxyde Settings", "1 Days Oxyde Cost", -1, "How much Oxyde should cost when there are 1 days left for the Quota. Leave as -1 to not change it.");
             TwoDayOxydeCost = cfg.BindSyncedEntry("Oxyde Settings", "2 Days Oxyde Cost", -1, "How much Oxyde should cost when there are 2 days left for the Quota. Leave as -1 to not change it.");
             ThreeDayOxydeCost = cfg.BindSyncedEntry("Oxyde Settings", "3 Days Oxyde Cost", -1, "How much Oxyde should cost when there are 3 days (or more!) left for the Quota. Leave as -1 to not change it.");
+            
+            apparatusScale = cfg.BindSyncedEntry("Scrap Value Scaling", "Toggle Apparatus Scaling", false, "If true, the Apparatus value (and the items in the lists below) are scaled on the server by the moon's scrap value multiplier once the ship has landed, and the new value is sent to every client. Items already in the ship are not rescaled.");
+            apparatusValueScaler = cfg.BindSyncedEntry("Scrap Value Scaling", "Apparatus Value Scaler", 0.5f, "The power the moon's scrap multiplier (scrap value multiplier / 0.4, divided by the weather's multiplier) is raised to. E.g. with 0.5 a moon with a x2 multiplier scales the Apparatus by about x1.41; 0 leaves it unchanged.");
+            apparatusItems = cfg.Bind("Scrap Value Scaling", "Apparatus Items", "", "A list of other items scaled exactly like the Apparatus, in the format Item1;Item2; e.g. Apparatus Core;Big Battery;");
+            specialScalingItems = cfg.Bind("Scrap Value Scaling", "Special Scaling Items", "", "A list of items whose value the moon's multiplier already scales: their scaled value is divided by the moon's multiplier once more, so only the scaler's share remains. Format Item1;Item2; e.g. Golden Egg;Old Relic;");
             
             ConfigManager.Register(this);
         }

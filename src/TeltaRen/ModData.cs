@@ -1,5 +1,4 @@
 using LethalModDataLib.Features;
-using LethalModDataLib.Enums;
 using LethalModDataLib.Helpers;
 
 namespace TeltaRen;

@@ -627,6 +627,8 @@ namespace TeltaRen
             [HarmonyPostfix]
             static void StartOfRoundStartPatch()
             {
+                ZMTNetwork.Register();
+
                 if (ZMTBase.Config.gamemode.Value != ConfigHandler.Gamemode.RandomMoons)
                     return;
 
@@ -655,6 +657,9 @@ namespace TeltaRen
             [HarmonyPostfix]
             static void StartsHostPatch()
             {
+                // The save's values are read first, so seedSetForQuota below is the save's own.
+                ZMTBase.ModDataInstance.ZMTLoadData();
+
                 // After a lobby opens, the routing flags are cleared so the automatic routes can
                 // run in the loaded save.
                 ZMTBase.Instance.hasRoutedForThisQuota = false;
