@@ -78,6 +78,9 @@ namespace TeltaRen.Tests
             w.Rounds.scrapValueMultiplier = 0.8f;
             LungProp apparatus = w.Spawn<LungProp>("Apparatus", 80);
             apparatus.Start();
+            LungProp storedApparatus = w.Spawn<LungProp>("Apparatus", 80);
+            storedApparatus.isInShipRoom = true;
+            storedApparatus.Start();
             GrabbableObject battery = w.Spawn<GrabbableObject>("Big Battery", 80);
             GrabbableObject egg = w.Spawn<GrabbableObject>("Golden Egg", 100);
             GrabbableObject stored = w.Spawn<GrabbableObject>("Golden Egg", 100);
@@ -87,7 +90,7 @@ namespace TeltaRen.Tests
 
             w.Round.StartGame();
             w.Frames();
-            Assert.Equal("113 113 71 100", $"{apparatus.scrapValue} {battery.scrapValue} {egg.scrapValue} {stored.scrapValue}");
+            Assert.Equal("113 80 113 71 100", $"{apparatus.scrapValue} {storedApparatus.scrapValue} {battery.scrapValue} {egg.scrapValue} {stored.scrapValue}");
             var sent = Sent("ScrapValue");
             Assert.Equal(1ul, sent.ClientId);
 

@@ -816,7 +816,7 @@ namespace TeltaRen
 
         /// <summary>
         /// Scales the apparatus value on the server when a LungProp starts, if apparatusScale is
-        /// on.
+        /// on, unless it is already stored in the ship.
         /// </summary>
         [HarmonyPatch(typeof(LungProp))]
         internal static class LungPropPatch
@@ -847,6 +847,10 @@ namespace TeltaRen
                 }
 
                 if (apparatus == null)
+                    yield break;
+
+                // An apparatus already stored in the ship was scaled when it was collected.
+                if (apparatus.isInShipRoom || apparatus.isInElevator)
                     yield break;
 
                 if (apparatus.NetworkObject == null || !apparatus.NetworkObject.IsSpawned)
