@@ -41,7 +41,7 @@ namespace TeltaRen.Tests
             var prefab = World.Net.PrefabHandler.Prefabs.Single(x => x.name == "VelneVex.TeltaRen Prefab");
             object hash = typeof(NetworkObject).GetField("GlobalObjectIdHash", BindingFlags.Instance | BindingFlags.NonPublic)
                 .GetValue(prefab.GetComponent<NetworkObject>());
-            Assert.Equal(NetworkPrefabPatch2.NetworkHash("VelneVex.TeltaRen"), hash);
+            Assert.Equal(NetworkPrefabPatch.NetworkHash("VelneVex.TeltaRen"), hash);
             Assert.NotEqual(0u, hash);
         }
     }

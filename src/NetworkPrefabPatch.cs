@@ -4,7 +4,7 @@ using Unity.Netcode;
 using UnityEngine;
 
 [HarmonyPatch(typeof(NetworkManager))]
-static class NetworkPrefabPatch2
+static class NetworkPrefabPatch
 {
     //The actual patch, which adds the new NetworkPrefab to the Network Manager.
     [HarmonyPostfix, HarmonyPatch("SetSingleton")]
