@@ -494,12 +494,12 @@ namespace TeltaRen
             [HarmonyPostfix]
             static void AutoShipToCompanyBuilding(StartOfRound __instance)
             {
-                // The bool cast uses Unity's object truth test, which also treats destroyed
+                // The ! test uses Unity's object truth test, which also treats destroyed
                 // objects as missing.
-                if (!(bool)StartOfRound.Instance)
+                if (!StartOfRound.Instance)
                     return;
 
-                if (!(bool)StartOfRound.Instance.currentLevel)
+                if (!StartOfRound.Instance.currentLevel)
                     return;
 
                 if (GameNetworkManager.Instance == null)
@@ -773,10 +773,10 @@ namespace TeltaRen
             [HarmonyPostfix]
             static void UpdateProfitQuotaCurrentTimePatch()
             {
-                if (!(bool)StartOfRound.Instance)
+                if (!StartOfRound.Instance)
                     return;
 
-                if (!(bool)StartOfRound.Instance.currentLevel)
+                if (!StartOfRound.Instance.currentLevel)
                     return;
 
                 if (GameNetworkManager.Instance == null)
